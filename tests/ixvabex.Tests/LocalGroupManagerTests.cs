@@ -12,7 +12,7 @@ namespace ixvabex.Tests
         public void RefusesEmptyNamesPasswordsAndUsers()
         {
             using (new AccountsFile())
-            using (var manager = new LocalGroupManager(new Logger(Path.GetTempFileName())))
+            using (var manager = new LocalGroupManager(new Logger(Path.Combine(Path.GetTempPath(), "ixvabex-tests.log"))))
             {
                 Assert.Throws<ArgumentException>(() => manager.FindUser(""));
                 Assert.Throws<ArgumentException>(() => manager.CreateUser(null, "pw"));

@@ -32,7 +32,7 @@ namespace ixvabex.Tests
                 MenuItem(form, "Add user...").PerformClick();
                 // The members list's error at start, name, password, then the group step's error.
                 Assert.Equal(new[] { false, true, true, false }, modal.Seen.Select(f => f is InputDialog));
-                using (var manager = new LocalGroupManager(new Logger(Path.GetTempFileName())))
+                using (var manager = new LocalGroupManager(new Logger(Path.Combine(Path.GetTempPath(), "ixvabex-tests.log"))))
                     Assert.NotNull(manager.FindUser("alice"));
 
                 MenuItem(form, "Add user...").PerformClick();
