@@ -20,6 +20,10 @@ public partial class MainWindow : Window
     private const int PadRepeatDelayMs = 400;
     private const int PadRepeatMs = 150;
 
+    // The toolbar cursor's border, and the buttons' own border from BarButton in the XAML.
+    private static readonly Brush CursorBrush = new SolidColorBrush(Color.FromRgb(0x8D, 0xA4, 0xFF));
+    private static readonly Brush BarBorderBrush = new SolidColorBrush(Color.FromRgb(0x3A, 0x3F, 0x5C));
+
     private readonly ObservableCollection<GameInfo> _games = new();
     private readonly DispatcherTimer _padTimer = new() { Interval = TimeSpan.FromMilliseconds(50) };
     private readonly bool _togglePickerOnReopen;
@@ -178,7 +182,7 @@ public partial class MainWindow : Window
         _toolbarIndex = index;
         var buttons = ToolbarButtons;
         for (int i = 0; i < buttons.Length; i++)
-            buttons[i].BorderBrush = i == index ? new SolidColorBrush(Color.FromRgb(0x8D, 0xA4, 0xFF)) : new SolidColorBrush(Color.FromRgb(0x3A, 0x3F, 0x5C));
+            buttons[i].BorderBrush = i == index ? CursorBrush : BarBorderBrush;
     }
 
     // Enter or pad A: press the toolbar button under the cursor, or launch the selected game.
