@@ -30,10 +30,12 @@ internal static class Config
         }
         catch
         {
+            // A file that can't be read or parsed is kept for the user to mend; defaults are used.
+            return new AppConfig();
         }
 
-        // Reached when the file is missing, unreadable or deserializes to null. Defaults are used
-        // and written back over the file.
+        // Reached when the file is missing or deserializes to null. Defaults are used and written
+        // back over the file.
         var fresh = new AppConfig();
         try
         {

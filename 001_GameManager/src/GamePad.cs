@@ -9,7 +9,8 @@ internal static class GamePad
     private const int JOY_RETURNX = 0x00000001;
     private const int JOY_RETURNY = 0x00000002;
     private const int JOY_RETURNZ = 0x00000004;
-    private const int JOY_RETURNU = 0x00000010; // right stick
+    private const int JOY_RETURNR = 0x00000008; // right stick vertical
+    private const int JOY_RETURNU = 0x00000010; // right stick horizontal
     private const int JOY_RETURNPOV = 0x00000040;
     private const int JOY_RETURNBUTTONS = 0x00000080;
 
@@ -147,7 +148,7 @@ internal static class GamePad
             var info = new JOYINFOEX
             {
                 dwSize = Marshal.SizeOf<JOYINFOEX>(),
-                dwFlags = JOY_RETURNX | JOY_RETURNY | JOY_RETURNZ | JOY_RETURNU | JOY_RETURNPOV | JOY_RETURNBUTTONS,
+                dwFlags = JOY_RETURNX | JOY_RETURNY | JOY_RETURNZ | JOY_RETURNR | JOY_RETURNU | JOY_RETURNPOV | JOY_RETURNBUTTONS,
             };
             // A nonzero result means this pad is absent or failed; it does not count as connected.
             if (joyGetPosEx(pad, ref info) != 0) continue;
@@ -176,7 +177,7 @@ internal static class GamePad
             if ((info.dwButtons & (ButtonA | ButtonX)) != 0) confirm = true;
             if ((info.dwButtons & ButtonB) != 0) back = true;
 
-            double scroll = NormalizeScrollAxis(info.dwUpos);
+            double scroll = NormalizeScrollAxis(info.dwRpos);
             // The strongest deflection across pads wins; on a tie, the earlier pad keeps it.
             if (Math.Abs(scroll) > Math.Abs(scrollY)) scrollY = scroll;
         }
