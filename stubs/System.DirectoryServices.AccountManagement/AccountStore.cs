@@ -65,7 +65,7 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public abstract class Principal
+    public abstract class Principal : IDisposable
     {
         protected Principal(PrincipalContext context)
         {
@@ -77,6 +77,13 @@ namespace System.DirectoryServices.AccountManagement
         public string Name { get; set; }
 
         public abstract void Save();
+
+        /// <summary>
+        /// The file-backed store holds no handle per principal, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class UserPrincipal : Principal

@@ -33,6 +33,7 @@ namespace InputDialogs
             Theme.Current.Apply(dlg);
             var result = dlg.ShowDialog();
             value = dlg.valueTextBox.Text;
+            dlg.Dispose();
             return result;
         }
 

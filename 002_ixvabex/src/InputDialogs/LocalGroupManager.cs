@@ -50,18 +50,19 @@ namespace InputDialogs
 			if (user == null) {
 				throw new ArgumentNullException(Localization.StringTable.GetText102());
 			}
-			GroupPrincipal group = this.GetLocalGroup();
-			// Skipping existing members makes the call repeatable; an existing member is only
-			// logged, not re-added.
-			if (!group.Members.Contains(user)) {
-				group.Members.Add(user);
-				group.Save();
+			using (GroupPrincipal group = this.GetLocalGroup()) {
+				// Skipping existing members makes the call repeatable; an existing member is only
+				// logged, not re-added.
+				if (!group.Members.Contains(user)) {
+					group.Members.Add(user);
+					group.Save();
+					logger.Log(""
+						+ Localization.StringTable.GetText100() + user.Name + Localization.StringTable.GetText103() + group.Name + Localization.StringTable.GetText104(), Logger.StateKind.Info, true);
+					return;
+				}
 				logger.Log(""
-					+ Localization.StringTable.GetText100() + user.Name + Localization.StringTable.GetText103() + group.Name + Localization.StringTable.GetText104(), Logger.StateKind.Info, true);
-				return;
+					+ Localization.StringTable.GetText100() + user.Name + Localization.StringTable.GetText105() + group.Name + Localization.StringTable.GetText106(), Logger.StateKind.Info, true);
 			}
-			logger.Log(""
-				+ Localization.StringTable.GetText100() + user.Name + Localization.StringTable.GetText105() + group.Name + Localization.StringTable.GetText106(), Logger.StateKind.Info, true);
 		}
 		public IEnumerable<string> GetGroupMemberNames () {
 			// Deferred query: the group is fetched only when the result is enumerated, so

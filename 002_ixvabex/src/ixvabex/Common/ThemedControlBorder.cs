@@ -257,8 +257,9 @@ namespace ixvabex.Common
                 var window = new ComboListBorder();
                 window.AssignHandle(cbi.ListHandle);
                 cache.Add(combo, window);
-                // The subclass is detached when the combo's handle is destroyed.
-                combo.HandleDestroyed += (sender, e) => window.ReleaseHandle();
+                // The subclass is detached and forgotten when the combo's handle is destroyed, so
+                // a new handle's list is outlined again.
+                combo.HandleDestroyed += (sender, e) => { window.ReleaseHandle(); cache.Remove(combo); };
             }
 
             protected override void WndProc(ref Message m)

@@ -70,6 +70,9 @@ namespace ixvabex.Common
         [DllImport("kernel32.dll", EntryPoint = "LoadLibraryEx", CharSet = CharSet.Unicode)]
         private static extern IntPtr LoadLibraryEx(String fileName, IntPtr file, UInt32 flags);
 
+        [DllImport("kernel32.dll")]
+        private static extern Boolean FreeLibrary(IntPtr module);
+
         [DllImport("user32.dll", EntryPoint = "LoadString", CharSet = CharSet.Unicode)]
         private static extern Int32 LoadString(IntPtr instance, UInt32 id, StringBuilder buffer, Int32 bufferMax);
 
@@ -437,6 +440,7 @@ namespace ixvabex.Common
                 var buffer = new StringBuilder(256);
                 if (LoadString(instance, id, buffer, buffer.Capacity) > 0)
                     value = buffer.ToString();
+                FreeLibrary(instance);
             }
             // The fallback text is cached too, so a failed load is not retried.
             buttonTooltips[id] = value;

@@ -370,18 +370,21 @@ namespace ixvabex.Common
             {
                 int rawWidth = buttons.Right - buttons.Left;
                 int rawTop = buttons.Bottom;
+                int rawRight = buttons.Right;
                 var monitorScale = GetMonitorScaleFactor();
                 // The DWM bounds are window-relative. When the desktop is scaled and their bottom
                 // is more than 25% beyond the expected caption height, they are taken as physical
-                // pixels and divided down. Example: a 1.5 scale turns a bottom of 69 into 46.
+                // pixels and divided down, the right edge with them. Example: a 1.5 scale turns a
+                // bottom of 69 into 46.
                 if (monitorScale > 1.0 && rawTop > (GetSystemMetricsForDpi(SM_CYCAPTION, (uint)dpi) + GetFrameThickness(dpi)) * 1.25)
                 {
                     rawWidth = (int)Math.Round(rawWidth / monitorScale);
                     rawTop = (int)Math.Round(rawTop / monitorScale);
+                    rawRight = (int)Math.Round(rawRight / monitorScale);
                 }
                 captionHeight = rawTop - top;
                 // Reserves the span from the buttons' left edge to the client's right edge.
-                controlsWidth = hostForm.ClientSize.Width + leftMargin - buttons.Right + rawWidth;
+                controlsWidth = hostForm.ClientSize.Width + leftMargin - rawRight + rawWidth;
             }
             else
             {
