@@ -17,7 +17,7 @@ namespace ixvabex.Common
         private const int WM_KILLFOCUS = 0x0008;
         private const int WM_ENABLE = 0x000A;
         private const int WM_PAINT = 0x000F;
-        private const int T_NCPAINT = 0x0085;
+        private const int WM_NCPAINT = 0x0085;
         private const int WM_TIMER = 0x0113;
         private const int WM_MOUSEMOVE = 0x0200;
         private const int WM_MOUSELEAVE = 0x02A3;
@@ -86,7 +86,7 @@ namespace ixvabex.Common
                     Invalidate();
                     break;
                 case WM_PAINT:
-                case T_NCPAINT:
+                case WM_NCPAINT:
                 case WM_TIMER:
                 case WM_MOUSEMOVE:
                 case WM_MOUSELEAVE:
@@ -266,7 +266,7 @@ namespace ixvabex.Common
             {
                 base.WndProc(ref m);
                 // The outline is drawn after default painting so it stays on top.
-                if (m.Msg == T_NCPAINT || m.Msg == WM_PAINT)
+                if (m.Msg == WM_NCPAINT || m.Msg == WM_PAINT)
                     Repaint();
             }
 

@@ -129,7 +129,7 @@ namespace ixvabex.Common
             base.Dispose(disposing);
         }
 
-        #endregion Constructor & DotNET
+        #endregion Constructor & .NET
 
         #region Properties
 
@@ -349,7 +349,7 @@ namespace ixvabex.Common
         /// Places the trailing control after the menu, clipping its width to the space left
         /// before the caption buttons and hiding it while less than half of it fits.
         /// </summary>
-        private void LayoutTrailing(Size trailingSize, Int32 menuHeight, Int32 height, Int32 menuRight)
+        private void LayoutTrailing(Size trailingSize, Int32 top, Int32 height, Int32 menuRight)
         {
             var left = menuRight + ScaleDpi(8);
             // In caption mode the right limit also excludes the buttons, an 8 px margin and a
@@ -363,7 +363,7 @@ namespace ixvabex.Common
                 trailing.Visible = visible;
             if (visible)
                 trailing.SetBounds(left,
-                    menuHeight + Math.Max(0, (height - menuHeight - trailingSize.Height) / 2),
+                    top + Math.Max(0, (height - top - trailingSize.Height) / 2),
                     trailingWidth, trailingSize.Height);
         }
 
@@ -628,7 +628,7 @@ namespace ixvabex.Common
                 : menuStrip != null && menuStrip.Visible ? menuStrip.Right
                 : iconBounds.Right) + ScaleDpi(12);
             var textRight = Width - captionButtonsWidth - ScaleDpi(8);
-            if (textRight <= textLeft || !HasContentTitle(g, Text, SystemFonts.CaptionFont, textRight - textLeft))
+            if (textRight <= textLeft || !CaptionFits(g, Text, SystemFonts.CaptionFont, textRight - textLeft))
                 return;
             DrawCaptionText(g, Text, SystemFonts.CaptionFont,
                 new Rectangle(textLeft, captionTop, textRight - textLeft, CaptionRowHeight()),
@@ -636,7 +636,7 @@ namespace ixvabex.Common
         }
 
         // The caption is drawn only when at least its first three characters fit.
-        private static Boolean HasContentTitle(Graphics g, String text, Font font, Int32 width)
+        private static Boolean CaptionFits(Graphics g, String text, Font font, Int32 width)
         {
             if (String.IsNullOrEmpty(text)) return false;
             // Text of three characters or fewer is measured whole. Longer text is measured as its

@@ -217,15 +217,15 @@ namespace ixvabex.Common
         /// Moves undocked controls down by the bar height. contentShift holds the offset already
         /// applied, so repeated calls are no-ops and turning the feature off moves the controls
         /// back. Example: with 0 applied and a 32 px bar, controls move down 32. When the feature
-        /// is disabled later, newHeight 0 gives h = -32.
+        /// is disabled later, newHeight 0 gives delta = -32.
         /// </summary>
         private void AdjustLayout()
         {
             // Nothing moves before Load, unless an earlier shift has to be undone.
             if (!loaded && contentShift == 0) return;
             int newHeight = shiftsContent && Active ? titleBar.Height : 0;
-            int h = newHeight - contentShift;
-            if (h == 0) return;
+            int delta = newHeight - contentShift;
+            if (delta == 0) return;
             contentShift = newHeight;
 
             hostForm.SuspendLayout();
@@ -236,8 +236,8 @@ namespace ixvabex.Common
                 bool bottom = (c.Anchor & AnchorStyles.Bottom) != 0;
                 // A control anchored top and bottom keeps its bottom edge and shrinks instead,
                 // never below 0 px. A control anchored only to the bottom does not move.
-                if (top && bottom) c.SetBounds(c.Left, c.Top + h, c.Width, Math.Max(0, c.Height - h));
-                else if (!bottom) c.Top += h;
+                if (top && bottom) c.SetBounds(c.Left, c.Top + delta, c.Width, Math.Max(0, c.Height - delta));
+                else if (!bottom) c.Top += delta;
             }
             hostForm.ResumeLayout();
         }
@@ -369,20 +369,20 @@ namespace ixvabex.Common
             else if (DwmGetWindowAttribute(hostForm.Handle, DWMWA_CAPTION_BUTTON_BOUNDS, out Rect buttons, Marshal.SizeOf(typeof(Rect))) == 0 && buttons.Right > buttons.Left)
             {
                 int rawWidth = buttons.Right - buttons.Left;
-                int rawTop = buttons.Bottom;
+                int rawBottom = buttons.Bottom;
                 int rawRight = buttons.Right;
                 var monitorScale = GetMonitorScaleFactor();
                 // The DWM bounds are window-relative. When the desktop is scaled and their bottom
                 // is more than 25% beyond the expected caption height, they are taken as physical
                 // pixels and divided down, the right edge with them. Example: a 1.5 scale turns a
                 // bottom of 69 into 46.
-                if (monitorScale > 1.0 && rawTop > (GetSystemMetricsForDpi(SM_CYCAPTION, (uint)dpi) + GetFrameThickness(dpi)) * 1.25)
+                if (monitorScale > 1.0 && rawBottom > (GetSystemMetricsForDpi(SM_CYCAPTION, (uint)dpi) + GetFrameThickness(dpi)) * 1.25)
                 {
                     rawWidth = (int)Math.Round(rawWidth / monitorScale);
-                    rawTop = (int)Math.Round(rawTop / monitorScale);
+                    rawBottom = (int)Math.Round(rawBottom / monitorScale);
                     rawRight = (int)Math.Round(rawRight / monitorScale);
                 }
-                captionHeight = rawTop - top;
+                captionHeight = rawBottom - top;
                 // Reserves the span from the buttons' left edge to the client's right edge.
                 controlsWidth = hostForm.ClientSize.Width + leftMargin - rawRight + rawWidth;
             }
