@@ -22,24 +22,24 @@ namespace InputDialogs
 			context = new PrincipalContext(ContextType.Machine);
 		}
 		public UserPrincipal FindUser (string userName) {
-			if (StringExtensions.IsNullOrEmpty(userName)) {
+			if (userName.IsNullOrEmpty()) {
 				throw new ArgumentException(Localization.StringTable.GetText098());
 			}
 			// Yields null when no such account exists.
 			return UserPrincipal.FindByIdentity(context, userName);
 		}
 		public UserPrincipal CreateUser (string userName, string password) {
-			if (StringExtensions.IsNullOrEmpty(userName)) {
+			if (userName.IsNullOrEmpty()) {
 				throw new ArgumentException(Localization.StringTable.GetText098());
 			}
-			if (StringExtensions.IsNullOrEmpty(password)) {
+			if (password.IsNullOrEmpty()) {
 				throw new ArgumentNullException(Localization.StringTable.GetText099());
 			}
 			UserPrincipal user = new UserPrincipal(context) {
 				Name = userName,
 				PasswordNeverExpires = true,
 				UserCannotChangePassword = false,
-				Enabled = new bool?(true)
+				Enabled = true
 			};
 			user.SetPassword(password);
 			user.Save();
@@ -50,24 +50,22 @@ namespace InputDialogs
 			if (user == null) {
 				throw new ArgumentNullException(Localization.StringTable.GetText102());
 			}
-			using (GroupPrincipal group = this.GetLocalGroup()) {
+			using (GroupPrincipal group = GetLocalGroup()) {
 				// Skipping existing members makes the call repeatable; an existing member is only
 				// logged, not re-added.
 				if (!group.Members.Contains(user)) {
 					group.Members.Add(user);
 					group.Save();
-					logger.Log(""
-						+ Localization.StringTable.GetText100() + user.Name + Localization.StringTable.GetText103() + group.Name + Localization.StringTable.GetText104(), Logger.StateKind.Info, true);
+					logger.Log(Localization.StringTable.GetText100() + user.Name + Localization.StringTable.GetText103() + group.Name + Localization.StringTable.GetText104(), Logger.StateKind.Info, true);
 					return;
 				}
-				logger.Log(""
-					+ Localization.StringTable.GetText100() + user.Name + Localization.StringTable.GetText105() + group.Name + Localization.StringTable.GetText106(), Logger.StateKind.Info, true);
+				logger.Log(Localization.StringTable.GetText100() + user.Name + Localization.StringTable.GetText105() + group.Name + Localization.StringTable.GetText106(), Logger.StateKind.Info, true);
 			}
 		}
 		public IEnumerable<string> GetGroupMemberNames () {
 			// Deferred query: the group is fetched only when the result is enumerated, so
 			// enumerate before disposing.
-			return from member in this.GetLocalGroup().Members
+			return from member in GetLocalGroup().Members
 				   select member.Name;
 		}
 		public GroupPrincipal GetLocalGroup () {

@@ -90,7 +90,7 @@ namespace ixvabex.Common
             {
                 var light = new LightTheme();
                 var dark = new DarkTheme();
-                theme = id == light.Id ? (Theme)light : id == dark.Id ? (Theme)dark : Theme.Load(id, resourcesPath);
+                theme = id == light.Id ? light : id == dark.Id ? dark : Theme.Load(id, resourcesPath);
             }
             if (theme != null) Theme.Current = theme;
             else Theme.SetAutoTheme();
@@ -98,10 +98,8 @@ namespace ixvabex.Common
 
         private static void RaiseApplied()
         {
-            var save = saveThemeId;
-            if (save != null) save(CurrentId);
-            var changed = themeApplied;
-            if (changed != null) changed();
+            saveThemeId?.Invoke(CurrentId);
+            themeApplied?.Invoke();
         }
 
         /// <summary>
