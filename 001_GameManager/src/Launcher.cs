@@ -80,7 +80,7 @@ internal static class Launcher
         }
     }
 
-    // * Show a message: console output when running from the terminal (CLI mode or redirected stdout), dialog otherwise.
+    // Show a message: console output when running from the terminal (CLI mode or redirected stdout), dialog otherwise.
     internal static void Report(string message, MessageBoxImage icon)
     {
         try
@@ -207,7 +207,7 @@ internal static class Launcher
         return false;
     }
 
-    // * Return true if a <name>.lnk exists in the current links folder and it was launched, false if there is no matching shortcut.
+    // Return true if a <name>.lnk exists in the current links folder and it was launched, false if there is no matching shortcut.
     internal static bool TryLaunchByName(string name)
     {
         try

@@ -92,9 +92,7 @@ public partial class PowerDialog : Window
         {
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
         };
-        ((System.Windows.Media.Animation.Animatable)RingSlide).BeginAnimation(
-            System.Windows.Media.TranslateTransform.XProperty,
-            slide);
+        RingSlide.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, slide);
     }
 
     internal void PressFocused()
